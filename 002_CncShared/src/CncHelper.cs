@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.Serialization.Json;
 using Rhino.Geometry;
+using Rhino.Geometry.Intersect;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Commands;

@@ -12,7 +12,7 @@ namespace Cnc.Shared
     public static class Command
     {
         public enum IntCrnr
-        { Before, After, Shared }
+        { First, Second, Both }
         public static Result Make3dFromCurvesAndLayerNames(double thickness, CncCurvePieceGroup cncCurvePieceGroup, RoutFactory routFactory, CncLayerManagerBase lm,  List<ISubtractor> subtractors, double tolerance, IDebugLogger logger, bool isDebug, out Brep finalBrep, out Brep[] failedBreps)
         {
             finalBrep = null;
@@ -43,8 +43,8 @@ namespace Cnc.Shared
         }
 
         /// <summary>
-        /// crvs must hold two curves meeting at intPt. Before puts the dogbone on the first curve,
-        /// After on the second, and Shared splits it across both. The curves that are output
+        /// crvs must hold two curves meeting at intPt. First puts the dogbone on the first curve,
+        /// Second on the second, and Both splits it across both. The curves that are output
         /// replace the host curves near the corner.
         /// </summary>
         public static Result CreateDogboneCurves(
@@ -76,7 +76,7 @@ namespace Cnc.Shared
             //Make the dogbone curves
             bool success = false;
             List<string> messages;
-            if (intCrnr == IntCrnr.Before)
+            if (intCrnr == IntCrnr.First)
             {
                 success = General.TangentDogboner.OneSidedDogbone(
                     intPt,
@@ -101,7 +101,7 @@ namespace Cnc.Shared
                 }
             }
 
-            else if (intCrnr == IntCrnr.After)
+            else if (intCrnr == IntCrnr.Second)
             {
                 success = General.TangentDogboner.OneSidedDogbone
                     (intPt,
@@ -124,7 +124,7 @@ namespace Cnc.Shared
                     modifiedCrvs = new List<Curve>() { newCurve };
                 }
             }
-            else //Shared
+            else //Both
             {
                 success = General.TangentDogboner.SharedDogbone(
                     intPt,

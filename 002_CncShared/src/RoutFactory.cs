@@ -33,7 +33,7 @@ namespace Cnc.Shared
 
             // The layer is looked up and the depth computed before this check, so a missing layer
             // throws even for curves that are not pockets.
-            if (layer.Purpose != Purpose.Pocket || layer.Representation != Representation.Area) return null;
+            if (layer.Purpose != CncPurpose.MillingInstruction || layer.Representation != Representation.Area) return null;
             return new RoutArea(depth, cncCurveArea, tolerance, logger);
         }
 

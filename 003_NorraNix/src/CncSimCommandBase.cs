@@ -64,7 +64,7 @@ namespace NorraNix
                 return Rhino.Commands.Result.Failure;
             }
 
-            List<CncLayer> t3dLayers = lm.FindByPurpose(CncPurpose.Model);
+            List<CncLayer> t3dLayers = lm.FindByPurpose(CncPurpose.ThreeDimensionView);
             CncLayer new3dLayer;
             // Reuses the first existing model layer; a new one is created only when none exists.
             if (t3dLayers.Count == 0)
@@ -72,7 +72,7 @@ namespace NorraNix
                 new3dLayer = new CncLayer()
                 {
                     Name = NorraNixPluginInfo.Layer3DName,
-                    Purpose = CncPurpose.Model,
+                    Purpose = CncPurpose.ThreeDimensionView,
                     Colour = Color.Black
                 };
                 lm.CreateLayer(new3dLayer);

@@ -1,6 +1,7 @@
 namespace NorraNix
 {
     using Cnc.Shared;
+    using NorraNix.Shared;
     using Rhino;
     using Rhino.Commands;
     using Rhino.Display;
@@ -30,7 +31,7 @@ namespace NorraNix
             double tolerance = doc.ModelAbsoluteTolerance;
 
             // Stored index into positionOptions: 0 First, 1 Second, 2 Both.
-            int currPos = Settings.GetInteger(persistentDogbonePositionKey, (int)IntCrnr.Middle);
+            int currPos = Settings.GetInteger(persistentDogbonePositionKey, (int)IntCrnr.Both);
             // Uses the stored diameter first, then the settings value, then 6.35 when settings are
             // missing.
             double dia = Settings.GetDouble(persistentStraightBitDiameterKey, NorraNixPluginInfo.CncSettings?.StraightBitDiameter ?? 6.35);
@@ -108,7 +109,7 @@ namespace NorraNix
             }
 
             // Any index other than 0 or 1 means both curves get a dogbone.
-            var position = IntCrnr.Middle;
+            var position = IntCrnr.Both;
 
             switch (currPos)
             {
@@ -152,7 +153,7 @@ namespace NorraNix
                 {
                     doc.Objects.Replace(guids[0], replacementCurves[0]);
                 }
-                if (position == IntCrnr.Middle)
+                if (position == IntCrnr.Both)
                 {
                     doc.Objects.Replace(guids[1], replacementCurves[1]);
                 }

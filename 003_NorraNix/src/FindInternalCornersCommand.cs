@@ -1,6 +1,7 @@
 namespace NorraNix
 {
     using Cnc.Shared;
+    using NorraNix.Shared;
     using Rhino.Commands;
     using Rhino.Geometry;
     using Rhino.Input;

@@ -75,10 +75,7 @@ namespace NorraNix
                 }
                 else
                 {
-                    // Seeded with the deserialisation message, so that message may be logged a
-                    // second time.
-                    var isAuthForExMsg = deserialiseErrorMsg;
-                    NorraNixPluginInfo.IsAuthForEx = CncHelper.IsAuthorisedForExtendedFunctionality(NorraNixPluginInfo.CncSettings.UserAccessKey, ref isAuthForExMsg);
+                    NorraNixPluginInfo.IsAuthForEx = CncHelper.IsAuthorisedForExtendedFunctionality(NorraNixPluginInfo.CncSettings.UserAccessKey, out var isAuthForExMsg);
                     if (!string.IsNullOrEmpty(isAuthForExMsg))
                     {
                         NorraNixPluginInfo.Logger?.Log(isAuthForExMsg);

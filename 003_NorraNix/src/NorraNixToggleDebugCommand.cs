@@ -1,5 +1,6 @@
 namespace NorraNix
 {
+    using NorraNix.Shared;
     using Rhino;
     using Rhino.Commands;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Rhino;
 using Cnc.Shared.Subtraction;
 using Cnc.Shared.Loggers;
-using NorraNix.Shared.Loggers;
 using Cnc.Shared;
 
 namespace NorraNix

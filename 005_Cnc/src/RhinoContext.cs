@@ -39,7 +39,7 @@ namespace Cnc
             #region Get single operation layers
             Doc = doc;
             //Get required Layers
-            var threeDLayers = lm.FindByPurpose(CncPurpose.CncOperation3D);
+            var threeDLayers = lm.FindByPurpose(CncPurpose.ThreeDimensionView);
             if (threeDLayers == null || threeDLayers.Count() == 0)
             {
                 return new Result(false, "No 3D layer");

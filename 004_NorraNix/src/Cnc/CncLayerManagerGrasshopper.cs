@@ -7,7 +7,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using ObjectAttributes = Rhino.DocObjects.ObjectAttributes;
-using NorraNix.Shared.Loggers;
 
 namespace Cnc
 {

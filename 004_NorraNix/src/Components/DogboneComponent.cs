@@ -9,7 +9,6 @@ using Grasshopper.Kernel.Special;
 using Rhino.Geometry;
 using NorraNix.Shared;
 using static Cnc.Shared.Command;
-using NorraNix.Shared.Loggers;
 
 namespace NorraNix.Components
 {
