@@ -46,6 +46,8 @@ namespace Rhino
             Objects = new ObjectTable(this);
             Groups = new GroupTable();
             Views = new ViewTable();
+            // A new document has one layer, the current one, as in Rhino.
+            Layers.Add("Default", Color.Black);
         }
 
         public static RhinoDoc ActiveDoc { get; internal set; }
