@@ -27,7 +27,16 @@ namespace Rhino
                 WriteLine($"Unknown command: {commandName}");
                 return Commands.Result.UnknownCommand;
             }
-            return command.Run(document);
+            try
+            {
+                return command.Run(document);
+            }
+            catch (Exception ex)
+            {
+                // As in Rhino, an exception in a command ends that command, not the host.
+                WriteLine($"Command {command.EnglishName} failed: {ex.GetType().Name}: {ex.Message}");
+                return Commands.Result.Failure;
+            }
         }
 
         /// <summary>Scripts of Rhino's own commands run nothing here.</summary>

@@ -47,7 +47,7 @@ namespace NorraNix.Tests
         /// <summary>Runs a command with the answers given to its prompts; returns its result and what it printed.</summary>
         public static (Rhino.Commands.Result result, string output) Run(RhinoDoc doc, string command, params string[] answers)
         {
-            HostUtils.Input = new StringReader(string.Join("\n", answers));
+            HostUtils.Input = new StringReader(string.Concat(answers.Select(a => a + "\n")));
             Rhino.Commands.Result result = default;
             var output = Capture(() => result = RhinoApp.ExecuteCommand(doc, command));
             return (result, output);
