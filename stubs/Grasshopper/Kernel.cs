@@ -151,10 +151,21 @@ namespace Grasshopper.Kernel
         internal object[] Results = new object[0];
 
         /// <summary>Solves the component once, as Grasshopper does.</summary>
+        /// <summary>The message of an exception that ended the last solve, as Grasshopper shows it.</summary>
+        internal string RuntimeError;
+
         internal void ComputeData()
         {
             var access = new GH_DataAccess(this);
-            SolveInstance(access);
+            RuntimeError = null;
+            try
+            {
+                SolveInstance(access);
+            }
+            catch (Exception ex)
+            {
+                RuntimeError = $"Solution exception: {ex.Message}";
+            }
             Results = access.Outputs;
         }
 
