@@ -315,8 +315,6 @@ namespace Rhino.Geometry
             get => Plane.Origin;
             set { var p = Plane; p.Origin = value; Plane = p; }
         }
-
-        internal bool IsValid => Radius > 0 && Angle > 0;
     }
 
     public struct Circle
