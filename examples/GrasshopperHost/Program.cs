@@ -11,6 +11,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using NorraNix.Components;
+using Rhino;
 using Rhino.Geometry;
 using Rhino.Runtime;
 
@@ -31,8 +32,8 @@ namespace NorraNix.Examples
             var side = rest.Length > 3 ? rest[3] : null;
             double? diameter = rest.Length > 4 ? double.Parse(rest[4], CultureInfo.InvariantCulture) : (double?)null;
 
-            var doc = HostUtils.NewDocument();
-            HostUtils.ActiveDoc = doc;
+            var doc = RhinoDoc.CreateHeadless(null);
+            RhinoDoc.ActiveDoc = doc;
             var scene = Scene.Load(doc, rest[0]);
 
             // Loading the assembly, as Grasshopper does.

@@ -15,8 +15,8 @@ namespace NorraNix.Examples
                 Console.Error.WriteLine("usage: dotnet run --project examples/RhinoHost -- SCENE");
                 return 2;
             }
-            var doc = HostUtils.NewDocument();
-            HostUtils.ActiveDoc = doc;
+            var doc = RhinoDoc.CreateHeadless(null);
+            RhinoDoc.ActiveDoc = doc;
             Scene.Load(doc, args[0]);
             HostUtils.LoadPlugIn(typeof(NorraNix.NorraNixPlugin).Assembly);
             Scene.List(doc, Console.Out);

@@ -186,8 +186,6 @@ namespace Rhino.Geometry
             if (surfaceIndex < 0 || surfaceIndex >= Owner.ExtraSurfaces.Count) return false;
             return true;
         }
-
-        internal override Surface Copy() => base.Copy();
     }
 
     public class BrepEdge : Curve

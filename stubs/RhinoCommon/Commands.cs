@@ -70,14 +70,6 @@ namespace Rhino.Runtime
         internal static TextWriter Output { get; set; } = Console.Out;
         internal static readonly List<Commands.Command> Commands = new List<Commands.Command>();
 
-        internal static RhinoDoc ActiveDoc
-        {
-            get => RhinoDoc.ActiveDoc;
-            set => RhinoDoc.ActiveDoc = value;
-        }
-
-        internal static RhinoDoc NewDocument() => new RhinoDoc();
-
         /// <summary>
         /// Loads a plug-in as Rhino does: creates its PlugIn subclass and one instance of each
         /// Command subclass in its assembly, then calls its load and says what it returned.

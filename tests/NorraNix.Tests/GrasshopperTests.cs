@@ -6,6 +6,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
+using Rhino;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using Xunit;
@@ -18,7 +19,7 @@ namespace NorraNix.Tests
     {
         static T Place<T>(T component) where T : GH_Component
         {
-            HostUtils.ActiveDoc = HostUtils.NewDocument();
+            RhinoDoc.ActiveDoc = RhinoDoc.CreateHeadless(null);
             Instances.ActiveCanvas.Document.AddObject(component, false);
             return component;
         }

@@ -34,8 +34,8 @@ namespace NorraNix.Tests
         public static RhinoDoc Document(params (string layer, Curve curve)[] curves)
         {
             _ = LoadOutput;
-            var doc = HostUtils.NewDocument();
-            HostUtils.ActiveDoc = doc;
+            var doc = RhinoDoc.CreateHeadless(null);
+            RhinoDoc.ActiveDoc = doc;
             foreach (var (layer, curve) in curves)
             {
                 var index = doc.Layers.FirstOrDefault(l => l.Name == layer)?.Index ?? doc.Layers.Add(layer, System.Drawing.Color.Black);
