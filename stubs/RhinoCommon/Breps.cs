@@ -1,5 +1,5 @@
-// Stand-in for RhinoCommon's breps and surfaces (Rhino.Geometry). Plain, as STANDIN.md says: a
-// brep is a list of faces with their edge curves, and booleans do not trim.
+// Stand-in for RhinoCommon's breps and surfaces (Rhino.Geometry). Plain: a brep is a list of
+// faces with their edge curves, and booleans do not trim.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon's Rhino.Geometry.Intersect: exact curve intersections of line and arc
-// pieces, and the plain brep intersections that STANDIN.md describes.
+// pieces, and plain brep intersections: two breps meet where their bounding boxes overlap, and a
+// curve meets a brep at the points it has on the brep's planar faces. Nothing is trimmed.
 using System;
 using System.Collections;
 using System.Collections.Generic;

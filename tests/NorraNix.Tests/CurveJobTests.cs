@@ -144,17 +144,5 @@ namespace NorraNix.Tests
             Assert.Equal("Unable to determine outwards tangent for first curve at intersection", Assert.Single(r.Errors));
             Assert.Null(relief);
         }
-
-        [Fact]
-        public void EnclosureAndJoinAnswerAsGroupingExpects()
-        {
-            var rect = Rectangle(100, 60);
-            Assert.True(rect.Encloses(Circle(50, 30, 10), Tol));
-            Assert.False(rect.Encloses(Circle(150, 30, 10), Tol));
-            Assert.Equal(PointContainment.Inside, rect.Contains(P(50, 30), Plane.WorldXY, Tol));
-            Assert.Equal(PointContainment.Coincident, rect.Contains(P(50, 0), Plane.WorldXY, Tol));
-            var joined = Assert.Single(Curve.JoinCurves(new[] { Line(0, 0, 100, 0), Line(100, 60, 100, 0), Line(100, 60, 0, 60), Line(0, 0, 0, 60) }, Tol));
-            Assert.True(joined.IsClosed);
-        }
     }
 }

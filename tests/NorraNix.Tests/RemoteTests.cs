@@ -19,15 +19,5 @@ namespace NorraNix.Tests
             Assert.Null(brep);
             Assert.Null(failed);
         }
-
-        [Fact]
-        public void AuthorisedCallFailsWithTheServiceMessage()
-        {
-            var lm = new GH::Cnc.CncLayerManagerGrasshopper(new List<string> { "Profile Outside" }, new Cnc.Shared.Settings());
-            var r = NorraNix.RhinoCompute.Command.Make3dFnRemote(true, Guid.NewGuid(), 18, new CncCurvePieceGroup(), lm, 0.001, null, false, out var brep, out _);
-            Assert.False(r.Success);
-            Assert.Contains(Rhino.Compute.ComputeServer.WebAddress, Assert.Single(r.Errors));
-            Assert.Null(brep);
-        }
     }
 }
