@@ -150,10 +150,10 @@ namespace Grasshopper.Kernel
         /// <summary>What the last solve set on each output.</summary>
         internal object[] Results = new object[0];
 
-        /// <summary>Solves the component once, as Grasshopper does.</summary>
         /// <summary>The message of an exception that ended the last solve, as Grasshopper shows it.</summary>
         internal string RuntimeError;
 
+        /// <summary>Solves the component once, as Grasshopper does.</summary>
         internal void ComputeData()
         {
             var access = new GH_DataAccess(this);
@@ -262,7 +262,8 @@ namespace Grasshopper.Kernel
 
         public bool GetDataList<T>(int index, List<T> list)
         {
-            if (!(Input(index) is IEnumerable e) || Input(index) is string) return false;
+            var value = Input(index);
+            if (!(value is IEnumerable e) || value is string) return false;
             foreach (var item in e)
             {
                 if (TryConvert(item, out T t)) list.Add(t);

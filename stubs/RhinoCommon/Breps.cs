@@ -169,12 +169,7 @@ namespace Rhino.Geometry
             Owner = owner;
         }
 
-        public Brep DuplicateFace(bool duplicateMeshes)
-        {
-            var b = new Brep();
-            b.AddFace(Copy());
-            return b;
-        }
+        public Brep DuplicateFace(bool duplicateMeshes) => ToBrep();
 
         /// <summary>Not split here.</summary>
         public Brep Split(IEnumerable<Curve> curves, double tolerance) => null;
@@ -364,9 +359,9 @@ namespace Rhino.Geometry
                 merged = false;
                 for (int i = 0; i < groups.Count && !merged; i++)
                 {
+                    var ei = groups[i].FaceList.SelectMany(f => f.EdgeCurves()).ToList();
                     for (int j = i + 1; j < groups.Count && !merged; j++)
                     {
-                        var ei = groups[i].FaceList.SelectMany(f => f.EdgeCurves()).ToList();
                         if (groups[j].FaceList.SelectMany(f => f.EdgeCurves()).Any(e => ei.Any(x => SameEdge(x, e, tolerance))))
                         {
                             foreach (var f in groups[j].FaceList) groups[i].AddFace(f.Copy());
