@@ -35,16 +35,16 @@ namespace NorraNix.Shared
         }
 
         /// <summary>
-        /// Starts the post in the background; the returned task does not wait for the post to
-        /// finish, and failures and timeouts are swallowed.
+        /// Starts the post in the background; the returned task ends when the post finishes or
+        /// times out, and failures and timeouts are swallowed.
         /// </summary>
         public virtual Task TrackCommand(string command, string context, System.Collections.Generic.IEnumerable<string> errors = null)
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
                 // A new client per call, so the access key header added below is sent only on this
                 // request.
-                var client = new HttpClient();
+                using (var client = new HttpClient())
                 using (var posterTimeout = new CancellationTokenSource(Helper.timeoutMilliseconds))
                 {
                     try
@@ -86,10 +86,11 @@ namespace NorraNix.Shared
                             return false;
                         }, posterTimeout.Token);
 
-                        // The result of this wait is not awaited, so the outer task can end while
-                        // the post is still running.
-                        var didNotTimeOutTask = Task.WhenAny(posterTask,
+                        // Awaited, so the client and the timeout live until the post ends or times
+                        // out; the cancel then ends the delay.
+                        var didNotTimeOutTask = await Task.WhenAny(posterTask,
                             Task.Delay(-1, posterTimeout.Token).ContinueWith(_ => false)).Unwrap();
+                        posterTimeout.Cancel();
                     }
                     catch (OperationCanceledException)
                     {
