@@ -148,18 +148,28 @@ namespace NorraNix
                     }
                 }
 
+                // A picked edge or segment is only part of its object, so its new curve is added
+                // beside that object, which is kept whole.
+                void Replace(int pick, Curve curve)
+                {
+                    if (selectCrvs.Object(pick).GeometryComponentIndex.ComponentIndexType == ComponentIndexType.InvalidType)
+                        doc.Objects.Replace(guids[pick], curve);
+                    else
+                        doc.Objects.AddCurve(curve);
+                }
+
                 // Replace the existing curves (both or one may will have been modified)
                 if (position != IntCrnr.Second)
                 {
-                    doc.Objects.Replace(guids[0], replacementCurves[0]);
+                    Replace(0, replacementCurves[0]);
                 }
                 if (position == IntCrnr.Both)
                 {
-                    doc.Objects.Replace(guids[1], replacementCurves[1]);
+                    Replace(1, replacementCurves[1]);
                 }
                 else if (position == IntCrnr.Second)
                 {
-                    doc.Objects.Replace(guids[1], replacementCurves[0]);
+                    Replace(1, replacementCurves[0]);
                 }
 
                 doc.Views.Redraw();

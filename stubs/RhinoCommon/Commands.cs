@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 using Rhino.PlugIns;
 
 namespace Rhino.Commands
@@ -225,7 +226,8 @@ namespace Rhino.Input.Custom
 
         /// <summary>
         /// Reads object indices as the document lists them ("0" or "3 4"), or an option as
-        /// Name=Value; a maximumNumber of zero means no upper limit.
+        /// Name=Value; a maximumNumber of zero means no upper limit. With SubObjectSelect, "3.1"
+        /// picks segment 1 of curve 3 or edge 1 of brep 3.
         /// </summary>
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
@@ -241,30 +243,47 @@ namespace Rhino.Input.Custom
                     continue;
                 }
                 var live = doc?.Objects.Live.ToList() ?? new List<RhinoObject>();
-                var indices = new List<int>();
+                var refs = new List<ObjRef>();
                 bool ok = true;
                 foreach (var part in line.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    if (!int.TryParse(part, out var i) || i < 0 || i >= live.Count || (live[i].ObjectType & GeometryFilter) == 0)
+                    var objRef = Pick(part, live);
+                    if (objRef == null || (PickedType(objRef) & GeometryFilter) == 0)
                     {
                         RhinoApp.WriteLine($"{part} is not an object that can be picked here.");
                         ok = false;
                         break;
                     }
-                    indices.Add(i);
+                    refs.Add(objRef);
                 }
                 if (!ok) continue;
-                if (indices.Count < minimumNumber || (maximumNumber > 0 && indices.Count > maximumNumber))
+                if (refs.Count < minimumNumber || (maximumNumber > 0 && refs.Count > maximumNumber))
                 {
                     RhinoApp.WriteLine(maximumNumber == minimumNumber
                         ? $"Select {minimumNumber} object(s)."
                         : $"Select at least {minimumNumber} object(s)" + (maximumNumber > 0 ? $" and at most {maximumNumber}." : "."));
                     continue;
                 }
-                picked = indices.Select(i => new ObjRef(live[i])).ToList();
+                picked = refs;
                 return lastResult = GetResult.Object;
             }
         }
+
+        /// <summary>"3" is object 3; "3.1", with SubObjectSelect, its segment or edge 1; else null.</summary>
+        ObjRef Pick(string text, List<RhinoObject> live)
+        {
+            var parts = text.Split('.');
+            if (parts.Length > (SubObjectSelect ? 2 : 1) || !int.TryParse(parts[0], out var i) || i < 0 || i >= live.Count) return null;
+            if (parts.Length == 1) return new ObjRef(live[i]);
+            if (!int.TryParse(parts[1], out var j) || j < 0) return null;
+            var pieces = live[i].Geometry is Brep b ? b.Edges.Cast<Curve>().ToArray() : (live[i].Geometry as Curve)?.DuplicateSegments();
+            if (pieces == null || j >= pieces.Length) return null;
+            var type = live[i].Geometry is Brep ? ComponentIndexType.BrepEdge : ComponentIndexType.PolycurveSegment;
+            return new ObjRef(live[i], pieces[j], new ComponentIndex(type));
+        }
+
+        static ObjectType PickedType(ObjRef objRef) =>
+            objRef.GeometryComponentIndex.ComponentIndexType == ComponentIndexType.InvalidType ? objRef.Object().ObjectType : ObjectType.Curve;
 
         string Describe(Opt o) =>
             o.Number != null ? $"{o.Name}={o.Number.CurrentValue.ToString(CultureInfo.InvariantCulture)}"

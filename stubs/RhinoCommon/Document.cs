@@ -159,14 +159,22 @@ namespace Rhino.DocObjects
         internal override BoundingBox Box() => new BoundingBox(Location, Location);
     }
 
+    /// <summary>A reference to an object, or to a part of it (a brep edge or a curve segment).</summary>
     public class ObjRef : IDisposable
     {
         readonly RhinoObject rhinoObject;
+        readonly GeometryBase part;
         public ObjRef(RhinoObject rhinoObject) { this.rhinoObject = rhinoObject; }
+        internal ObjRef(RhinoObject rhinoObject, GeometryBase part, ComponentIndex index) : this(rhinoObject)
+        {
+            this.part = part;
+            GeometryComponentIndex = index;
+        }
         public Guid ObjectId => rhinoObject.Id;
+        public ComponentIndex GeometryComponentIndex { get; }
         public RhinoObject Object() => rhinoObject;
-        public GeometryBase Geometry() => rhinoObject.Geometry;
-        public Curve Curve() => rhinoObject.Geometry as Curve;
+        public GeometryBase Geometry() => part ?? rhinoObject.Geometry;
+        public Curve Curve() => Geometry() as Curve;
         public Brep Brep() => rhinoObject.Geometry as Brep;
         public void Dispose() { }
     }

@@ -348,6 +348,16 @@ namespace Rhino.Geometry
 
     public struct ComponentIndex
     {
+        internal ComponentIndex(ComponentIndexType type) { ComponentIndexType = type; }
+        public ComponentIndexType ComponentIndexType { get; }
+    }
+
+    /// <summary>What part of an object a reference is to; InvalidType for the whole object.</summary>
+    public enum ComponentIndexType
+    {
+        InvalidType,
+        BrepEdge,
+        PolycurveSegment
     }
 
     public enum PointContainment

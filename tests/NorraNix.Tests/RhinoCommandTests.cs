@@ -52,6 +52,14 @@ namespace NorraNix.Tests
             Assert.Equal(50 - 3.175 * System.Math.Sqrt(2), all[0].GetLength(), 3);
             Assert.Equal(50 - 3.175 * System.Math.Sqrt(2), all[1].GetLength(), 3);
             Assert.True(all[2].IsArc());
+
+            // Two segments of one polyline: the polyline stays whole and the new curves go beside it.
+            doc = RhinoHost.Document(("Profile Outside", Rectangle(100, 60)));
+            Assert.Equal(Result.Success, RhinoHost.Run(doc, "Dogbone", "Diameter=6.35", "Dogbone_Position=Both", "0.0 0.1").result);
+            all = doc.Objects.Select(o => new Rhino.DocObjects.ObjRef(o).Curve()).ToList();
+            Assert.Equal(4, all.Count);
+            Assert.Equal(320, all[0].GetLength(), 6);
+            Assert.True(all[1].IsArc());
         }
 
         [Fact]
