@@ -121,10 +121,12 @@ namespace NorraNix
                 RoutFactory rFactory = new RoutFactory(lm, thicknesses[i], tolerance, debugDisplay);
                 // Layer names pair with curves by position, so each layer branch must be at least
                 // as long as its geometry branch.
-                List<string> layerNames = layerNameInputTree.Branches[i].Select((ghv) => ghv.Value).ToList();
-                // Points and other non-curve geometry are dropped here, which can shift the
-                // pairing of later curves with layer names.
+                List<string> layerNames = layerNameInputTree.Branches[i].Where((ghv, j) => j >= geometryInputTree.Branches[i].Count || GH_Convert.ToGeometryBase(geometryInputTree.Branches[i][j]) is Curve).Select((ghv) => ghv.Value).ToList();
+                // Points and other non-curve geometry are dropped here, together with their layer
+                // names above, so later curves keep their own names.
                 List<Curve> curves = geometryInputTree.Branches[i].Select((g) => GH_Convert.ToGeometryBase(g)).Where((g) => g is Curve).Cast<Curve>().ToList();
+                // A branch with no curves has no part to simulate.
+                if (curves.Count == 0) continue;
                 Point3d displayPoint = GetPoint(curves, layerNames);
                 CncCurvePieceGroup topLevelCurvePieceGroup = groupUtil.GetBasedOnPoint(displayPoint, GetAllCncCurves(curves, layerNames, lm));
 
@@ -155,6 +157,7 @@ namespace NorraNix
                 if (result.Errors != null && result.Errors.Any())
                 {
                     infoOutputs.AppendRange(result.Errors.Select((e) => new GH_String("Error: " + e)), currentPath);
+                    errors.AddRange(result.Errors);
                 }
 
                 // On success, failed breps are not output even if some were returned.
@@ -228,8 +231,8 @@ namespace NorraNix
         }
 
         /// <summary>
-        /// Builds one CncCurve per curve, using the layer name at the same position; LayerNames
-        /// must have at least as many entries as Curves.
+        /// Builds one CncCurve per curve whose layer the manager knows, using the layer name at the
+        /// same position; LayerNames must have at least as many entries as Curves.
         /// </summary>
         protected List<CncCurve> GetAllCncCurves(List<Curve> Curves, List<string> LayerNames, CncLayerManagerGrasshopper lm)
         {
@@ -237,8 +240,9 @@ namespace NorraNix
 
             for (int i = 0; i < Curves.Count(); i++)
             {
-                // A layer name the manager cannot resolve will fail on the Index access.
+                // A curve on a layer name the manager cannot resolve is skipped.
                 CncLayer foundLayer = lm.FindByName(LayerNames[i]);
+                if (foundLayer == null) continue;
                 cncCurveList.Add(new CncCurve(foundLayer.Index, Curves[i], new Guid()));
             }
 

@@ -427,4 +427,11 @@ namespace Grasshopper.Kernel.Types
         internal Curve Value { get; }
         public object ScriptValue => Value;
     }
+
+    public class GH_Point : IGH_GeometricGoo
+    {
+        public GH_Point(Point3d point) { Value = new Rhino.DocObjects.PointGeometry(point); }
+        internal GeometryBase Value { get; }
+        public object ScriptValue => Value;
+    }
 }

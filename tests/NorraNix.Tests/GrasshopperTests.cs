@@ -84,6 +84,31 @@ namespace NorraNix.Tests
         }
 
         [Fact]
+        public void PointsAndUnknownLayersAreLeftOutAndTheCurvesKeepTheirNames()
+        {
+            var c = Place(new GH::NorraNix.CncSimulateComponent());
+            var geometry = new GH_Structure<IGH_GeometricGoo>();
+            var layers = new GH_Structure<GH_String>();
+            void Add(int branch, IGH_GeometricGoo goo, string layer)
+            {
+                geometry.Append(goo, branch);
+                layers.Append(new GH_String(layer), branch);
+            }
+            Add(0, new GH_Point(new Point3d(50, 30, 0)), "Pocket 6mm");
+            foreach (var (layer, curve) in Part(0)) Add(0, new GH_Curve(curve), layer);
+            Add(0, new GH_Curve(Line(20, 70, 80, 70)), "Dimensions");
+            Add(1, new GH_Point(new Point3d(0, 0, 0)), "Profile Outside");
+            foreach (var (layer, curve) in Part(200)) Add(2, new GH_Curve(curve), layer);
+            var numbers = new GH_Structure<GH_Number>();
+            numbers.Append(new GH_Number(18), 0);
+            Set(c, 0, geometry); Set(c, 1, layers); Set(c, 2, numbers);
+            c.ComputeData();
+            var models = Tree(c, 0);
+            Assert.Equal(new[] { "{0}", "{2}" }, models.Select(b => b.path.ToString()));
+            Assert.Equal(100, ((Brep)models[0].items.Single()).GetBoundingBox(true).Max.X);
+        }
+
+        [Fact]
         public void CncSimulateExtendedRefusesOnlyTheEngravedBranch()
         {
             var c = Simulate(Place(new GH::NorraNix.Components.CncSimulateExtendedComponent()), new[] { 18.0, 18.0 }, Part(0), Part(200, true));
@@ -136,6 +161,11 @@ namespace NorraNix.Tests
             c.ComputeData();
             Assert.Equal(50, ((Curve)c.Results[1]).GetLength(), 6);
             Assert.Equal(50 - 6.35, ((Curve)c.Results[2]).GetLength(), 3);
+
+            // Placed on a document that is not on the canvas, the list goes into that document.
+            var document = new GH_Document();
+            document.AddObject(c = new GH::NorraNix.Components.DogboneComponent(), false);
+            Assert.Contains(ValueList(c, 2), document.Objects);
         }
 
         [Fact]
@@ -170,6 +200,10 @@ namespace NorraNix.Tests
             c.ComputeData();
             Assert.Equal(false, c.Results[0]);
             Assert.Null(c.Results[1]);
+
+            var document = new GH_Document();
+            document.AddObject(c = new GH::NorraNix.Components.FindInternalCornersComponent(), false);
+            Assert.Contains(ValueList(c, 1), document.Objects);
         }
     }
 }

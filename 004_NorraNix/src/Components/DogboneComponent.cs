@@ -71,8 +71,8 @@ namespace NorraNix.Components
                     vl.ListItems.Add(second);
                     vl.ListItems.Add(both);
 
-                    // add the valuelist to the doc
-                    GH_Document ghDoc = Instances.ActiveCanvas.Document;
+                    // add the valuelist to the component's own doc
+                    GH_Document ghDoc = doc;
                     // The list must be in the document before AddSource, otherwise the wire points
                     // at an object the document does not hold.
                     ghDoc.AddObject(vl, false);

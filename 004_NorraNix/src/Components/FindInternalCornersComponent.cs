@@ -57,8 +57,8 @@ namespace NorraNix.Components
                     vl.ListItems.Add(inside);
                     vl.ListItems.Add(outside);
 
-                    // add the valuelist to the doc
-                    GH_Document ghDoc = Instances.ActiveCanvas.Document;
+                    // add the valuelist to the component's own doc
+                    GH_Document ghDoc = doc;
                     ghDoc.AddObject(vl, false);
                     // set to "Inside"
                     vl.SelectItem(0);
