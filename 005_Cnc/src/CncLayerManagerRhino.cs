@@ -52,7 +52,7 @@ namespace Cnc
             }
 
             //Process secondary layers second
-            foreach (var doclayer in doc.Layers.Where(l => l.ParentLayerId != Guid.Empty))
+            foreach (var doclayer in doc.Layers.Where(l => !l.IsDeleted && l.ParentLayerId != Guid.Empty))
             {
                 // A child whose parent was not turned into a machining layer is skipped, along
                 // with its own children.

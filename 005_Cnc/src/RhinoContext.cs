@@ -91,7 +91,7 @@ namespace Cnc
         public bool GetMultipleObjects(string command, out List<ObjRef> objRefs)
         {
 
-            GetObject go = new GetObject();
+            using GetObject go = new GetObject();
             go.SetCommandPrompt(command);
             go.GeometryFilter = ObjectType.Surface | ObjectType.PolysrfFilter | ObjectType.Mesh;
             go.GroupSelect = true;
@@ -195,16 +195,16 @@ namespace Cnc
                 }
 
 
-                // New objects are found by comparing the brep ids on the layer before and after
-                // the command runs.
-                var guidsBefore = GetObjectsOnLayer(threeDLayer.Index, ObjectType.Brep).Select(o => o.Id).ToList();
-
-                var guids = breps.Select(b => Doc.Objects.AddBrep(b, new ObjectAttributes { LayerIndex = threeDLayer.Index }));
+                var guids = breps.Select(b => Doc.Objects.AddBrep(b, new ObjectAttributes { LayerIndex = threeDLayer.Index })).ToList();
                 var groupName = Guid.NewGuid().ToString();
                 // The inputs are put into a uniquely named group so the script can select exactly
                 // those objects by group name.
                 Doc.Groups.Add(groupName, guids);
                 Doc.Objects.UnselectAll();
+
+                // New objects are found by comparing the brep ids on the layer, inputs included,
+                // before and after the command runs.
+                var guidsBefore = GetObjectsOnLayer(threeDLayer.Index, ObjectType.Brep).Select(o => o.Id).ToList();
 
 
 
@@ -213,8 +213,13 @@ namespace Cnc
 
                 var guidsAfter = GetObjectsOnLayer(threeDLayer.Index, ObjectType.Brep).Select(o => o.Id).ToList();
 
-                // If the count is unchanged, no join took place and null is returned.
-                if (guidsAfter.Count() == guidsBefore.Count()) return null;
+                // If the count is unchanged, no join took place: the inputs are removed and null
+                // is returned.
+                if (guidsAfter.Count() == guidsBefore.Count())
+                {
+                    guids.ForEach(g => Doc.Objects.Delete(g, true));
+                    return null;
+                }
 
                 guidsAfter.RemoveAll(a => guidsBefore.Any(b => b == a));
 
@@ -254,12 +259,13 @@ namespace Cnc
                 var currentLayerIndex = Doc.Layers.CurrentLayerIndex;
                 if (currentLayerIndex != threeDLayer.Index)
                 {
-                    Doc.Layers.SetCurrentLayerIndex(threeDLayer.Index, true);
-                    // Waits until the host reports the 3D layer as current before running Explode.
-                    while (Doc.Layers.CurrentLayer.Index != threeDLayer.Index)
-                    {
-                        Thread.Sleep(10);
-                    }
+                    // Waits until the host reports the 3D layer as current before running Explode,
+                    // unless the layer could not be made current.
+                    if (Doc.Layers.SetCurrentLayerIndex(threeDLayer.Index, true))
+                        while (Doc.Layers.CurrentLayer.Index != threeDLayer.Index)
+                        {
+                            Thread.Sleep(10);
+                        }
                 }
                 var guidsBefore = GetObjectsOnLayer(threeDLayer.Index, ObjectType.Brep).Select(o => o.Id).ToList();
 

@@ -113,7 +113,7 @@ namespace Cnc.Loggers {
                 // Example: thread 7, counter 3 and 2 digits give "T7 03 base"; numbers wider than
                 // the digit count are not cut.
                 layerName = String.Join(" ", "T" + Thread.CurrentThread.ManagedThreadId, counter.ToString("D" +LayerNumberDigits), layerNameWithoutDebugPrefix);
-                debugLayerNames.TryAdd(key, layerName);
+                layerName = debugLayerNames.GetOrAdd(key, layerName);
             }
 
             // Layers are matched by exact, case-sensitive name, and only among debug layers.
