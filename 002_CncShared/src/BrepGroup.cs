@@ -93,7 +93,7 @@ namespace Cnc.Shared
 
 
         /// <summary>
-        /// Repeatedly unions pairs until one brep remains or a full pass makes no union. Pairs that
+        /// Repeatedly unions pairs until one brep remains or no untried pair is left. Pairs that
         /// failed are remembered so they are not retried.
         /// </summary>
         public bool Union()
@@ -106,26 +106,28 @@ namespace Cnc.Shared
 
 
             int numberOfUnions = 0;
+            int numberOfErrors = 0;
             var breps = new List<Brep>(Breps);
             var breps_2 = new List<Brep>();
             var unionsError = new List<Tuple<Brep, Brep>>();
             // Each success rebuilds the list and restarts, so every pass begins with index 0
-            // paired with the first other brep.
+            // paired with the first other brep; a pass that only fails goes on to the untried pairs.
             do
             {
                 numberOfUnions = 0;
+                numberOfErrors = unionsError.Count();
                 for (int i = 0, end = breps.Count(); i < end; i++)
                 {
                     Brep candidate1 = breps[i];
-                    // Only the first other brep is ever tried as partner for breps[i]; the rest go
-                    // to "other".
+                    // The first other brep not yet failed with breps[i] is tried as its partner;
+                    // the rest go to "other".
                     Brep candidate2 = null;
                     var other = new List<Brep>();
                     for (int j = 0; j < breps.Count(); j++)
                     {
                         if (i == j)
                             continue;
-                        if (candidate2 == null)
+                        if (candidate2 == null && !unionsError.Any(t => (t.Item1 == candidate1 && t.Item2 == breps[j]) || (t.Item1 == breps[j] && t.Item2 == candidate1)))
                         {
                             candidate2 = breps[j];
                         }
@@ -134,6 +136,8 @@ namespace Cnc.Shared
                             other.Add(breps[j]);
                         }
                     }
+                    if (candidate2 == null)
+                        continue;
                     var layers = new List<string>
                     {
                         candidate1.GetUserString("RoutClass"),
@@ -179,7 +183,7 @@ namespace Cnc.Shared
                     }
                 }
             }
-            while (breps.Count() >= 2 && numberOfUnions > 0);
+            while (breps.Count() >= 2 && (numberOfUnions > 0 || unionsError.Count() > numberOfErrors));
             Breps = breps;
             Breps.AddRange(breps_2);
             return true;

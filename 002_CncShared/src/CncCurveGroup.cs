@@ -96,8 +96,8 @@ namespace Cnc.Shared
 		}
 
 		/// <summary>
-		/// Tests whether A matches B after centering both and rotating A by 90, 180 or 270 degrees;
-		/// zero rotation is never tried.
+		/// Tests whether A matches B after centering both and rotating A by 0, 90, 180 or 270
+		/// degrees.
 		/// </summary>
 		public bool Compare(double tolerance)
 		{
@@ -115,7 +115,7 @@ namespace Cnc.Shared
 			centroidA = A.GetPocketCentroid();
 			centroidB = B.GetPocketCentroid();
 
-			for (int i = 1; i <= 3; i++)
+			for (int i = 0; i <= 3; i++)
 			{
 				var angle = 90 * i;
 				var match = RotateTranslateCheck(angle, tolerance);

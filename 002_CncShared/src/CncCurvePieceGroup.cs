@@ -7,11 +7,11 @@ namespace Cnc.Shared
     /// <summary>
     /// Groups one stock piece with its pockets and engravings; stock is told apart from pockets
     /// only by its layer index, so a pocket on the stock's outside-profile layer would be taken as
-    /// stock.
+    /// stock. A group made without stock has no stock layer index.
     /// </summary>
     public class CncCurvePieceGroup : CncCurveGroup
     {
-        private readonly int stockProfileOutsideIndex;
+        private readonly int stockProfileOutsideIndex = -1;
 
         /// <summary>
         /// Rebuilt on every access from the flat curve list, so repeated indexing inside a loop

@@ -44,7 +44,8 @@ namespace Cnc.Shared
 
         public CncCurvePieceGroup GetBasedOnPoint(Point3d p, List<CncCurve> allCncCurves)
         {
-            // These Z-flattened copies are not used below; the unflattened curves are passed on.
+            // The Z-flattened copies are used for the pockets, whose planar breps are built on Z=0;
+            // the stock and engravings take the curves as given.
             var x = allCncCurves.Select(
                 cnc => new CncCurve(cnc.LayerIndex, cnc.Curve.ProjectToZPlane(tol), cnc.Guid)).ToList();
 
@@ -55,7 +56,9 @@ namespace Cnc.Shared
                 out var stockInnerCurves,
                 out var stockSurface,
                 tol);
-            var pockets = GetPockets(stockSurface, allCncCurves, tol);
+            // With no stock outline around the point there is no piece, so the group is empty.
+            if (foundStock == null) return new CncCurvePieceGroup();
+            var pockets = GetPockets(stockSurface, x, tol);
             var engravings = GetEngravings(stockOuter, stockInnerCurves, stockSurface, allCncCurves);
 
             return new CncCurvePieceGroup(foundStock, pockets, engravings);

@@ -39,9 +39,9 @@ namespace Cnc.Shared
                 else if (cis.Count() == 2)
                 {
                     // 'outer' encloses an open 'inner' when both of 'inner''s end points lie on 'outer' and its mid point lies inside 'outer'
-                    if (outer.Contains(inner.PointAtStart, Plane.WorldXY, tolerance) == PointContainment.Coincident &&
-                        outer.Contains(inner.PointAtEnd, Plane.WorldXY, tolerance) == PointContainment.Coincident &&
-                        outer.Contains(MidPoint(inner), Plane.WorldXY, tolerance) == PointContainment.Inside)
+                    if (outer.Contains(inner.PointAtStart, containerPlane, tolerance) == PointContainment.Coincident &&
+                        outer.Contains(inner.PointAtEnd, containerPlane, tolerance) == PointContainment.Coincident &&
+                        outer.Contains(MidPoint(inner), containerPlane, tolerance) == PointContainment.Inside)
                     {
                         return true;
                     }
@@ -747,7 +747,7 @@ namespace Cnc.Shared
             Brep outBrep;
             List<Brep> pts = new List<Brep>();
             Curve[] segs = curve.DuplicateSegments();
-            if (segs.Count() == 1)
+            if (segs.Count() <= 1)
             {
                 first = curve.DuplicateCurve();
                 Surface s = Surface.CreateExtrusion(first, new Vector3d(0, 0, Depth));

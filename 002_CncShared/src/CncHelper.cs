@@ -453,7 +453,7 @@ namespace Cnc.Shared
 
 
             // if any belly-in curves, replace with many curves.
-            List<Curve> bellyCurves = inputCurves.SelectMany(c => c.ExplodeCurve()).ToList();
+            List<Curve> bellyCurves = curves.SelectMany(c => c.ExplodeCurve()).ToList();
 
             CurveSpanNode prevNode = new CurveSpanNode(bellyCurves.First(), tolerance);
             List<CurveSpanNode> spanNodes = new List<CurveSpanNode>(bellyCurves.Count) { prevNode };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Cnc.Shared
@@ -80,9 +81,9 @@ namespace Cnc.Shared
             if (index2 == 0)
             {
                 index--;
-                return Convert.ToDouble(namePartsLower[index].Trim());
+                return Convert.ToDouble(namePartsLower[index].Trim(), CultureInfo.InvariantCulture);
             }
-            return Convert.ToDouble(namePartsLower[index].Substring(0, index2));
+            return Convert.ToDouble(namePartsLower[index].Substring(0, index2), CultureInfo.InvariantCulture);
         }
 
 
@@ -104,7 +105,7 @@ namespace Cnc.Shared
                 }
                 else if (char.IsDigit(val[i])) s += val[i].ToString();
             }
-            if (double.TryParse(s, out var d)) return d;
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
             return 0;
         }
 

@@ -72,8 +72,8 @@ namespace Cnc.Shared
         /// </returns>
         public Result Make3d()
         {
-            // An open outline is rejected before the corner check runs.
-            if(!cncCurvePieceGroup.Stock.Curve.IsClosed)
+            // An open or missing outline is rejected before the corner check runs.
+            if(cncCurvePieceGroup.Stock?.Curve.IsClosed != true)
             {
                 return new Result(false, $"Outline curve is not closed");
             }

@@ -144,6 +144,8 @@ namespace Cnc.Shared
         {
             var height = Depth;
             Brep = CncCurveArea.Curve.ExtrudeToBrep(height, tolerance, true);
+            if (Brep == null)
+                return new Result(false, "Unable to create solid for area rout");
             if (CncCurveArea.Inners.ContainsValidItems())
             {
                 var innerBreps = new List<Brep>();

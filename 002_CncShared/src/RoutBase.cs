@@ -32,11 +32,11 @@ namespace Cnc.Shared
                public abstract Result Make3d();
         # region Utils
         /// <summary>
-        /// Dispose throws if Make3d never set Brep.
+        /// Disposes the Brep when Make3d set one.
         /// </summary>
         public void Dispose()
         {
-            Brep.Dispose();
+            Brep?.Dispose();
         }
         # endregion
     }

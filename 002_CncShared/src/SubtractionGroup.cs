@@ -219,6 +219,8 @@ namespace Cnc.Shared
 				if( result.Success )
 				{
 					stock = this.subtractors[i].FinalBrep;
+					// Pieces the method could not subtract are kept for the retry.
+					this.Failed.AddRange( this.subtractors[i].Failed );
 					// Each method consumes breps from the groups, so empty groups everywhere mean
 					// every cut is done.
 					if( this.intersectingRoutGroups.All( irg => irg.Breps.Count() == 0 ) )
@@ -243,8 +245,9 @@ namespace Cnc.Shared
 			}
 
 			sb.Add( "All subtraction methods exhausted" );
-			// Running out of methods still counts as success; leftover pieces show up only in the
-			// log and messages.
+			// Running out of methods still counts as success and keeps the cuts made so far;
+			// leftover pieces show up only in the log and messages.
+			this.FinalBrep = stock;
 			return new Result( true, sb );
 		}
 

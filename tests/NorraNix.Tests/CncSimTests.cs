@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Cnc.Shared;
 using NorraNix.Shared;
 using Rhino;
 using Rhino.DocObjects;
@@ -76,6 +77,25 @@ namespace NorraNix.Tests
 
             doc = RhinoHost.Document(("Profile Outside", Rectangle(100, 60)), ("Pocket 6mm", Line(30, 30, 40, 40)));
             Assert.Contains("Open pocket curve found with starting point at: 30,30,0", RhinoHost.Run(doc, "CncSim", "0", "18").output);
+            Assert.Empty(Models(doc));
+
+            // An outline of separate lines gives no stock around the picked line.
+            doc = RhinoHost.Document(("Profile Outside", Line(0, 0, 100, 0)), ("Profile Outside", Line(100, 0, 100, 60)),
+                ("Profile Outside", Line(100, 60, 0, 60)), ("Profile Outside", Line(0, 60, 0, 0)), ("Vbit 90deg 3mm", Line(20, 10, 80, 10)));
+            (result, output) = RhinoHost.Run(doc, "CncSim", "0", "18");
+            Assert.Equal(Result.Failure, result);
+            Assert.Contains("Outline curve is not closed", output);
+        }
+
+        [Fact]
+        public void AJoinThatJoinsNothingGivesNoBrepAndLeavesNoInputs()
+        {
+            var doc = Part();
+            var lm = new Cnc.CncLayerManagerRhino(doc, new Cnc.Shared.Settings());
+            lm.Initialise();
+            Cnc.RhinoContext.Instance.Initialise(doc, lm);
+            var apart = new[] { Rectangle(10, 10).ExtrudeToBrep(5, 0.001), Poly(50, 50, 60, 50, 60, 60, 50, 60, 50, 50).ExtrudeToBrep(5, 0.001) };
+            Assert.Null(Cnc.RhinoContext.Instance.RhinoJoin(apart));
             Assert.Empty(Models(doc));
         }
 

@@ -34,7 +34,7 @@ namespace NorraNix.Tests
             var d = 2 * Tol / Math.Sqrt(2);
             var expected = new[] { P(d, d), P(100 - d, d), P(100 - d, 60 - d), P(d, 60 - d) };
             AssertPoints(expected, Corners(PointContainment.Inside, Rectangle(100, 60)));
-            AssertPoints(expected, Corners(PointContainment.Inside, Line(0, 0, 100, 0), Line(100, 60, 100, 0), Line(100, 60, 0, 60), Line(0, 0, 0, 60)));
+            AssertPoints(expected, Corners(PointContainment.Inside, Line(0, 0, 100, 0), Line(100, 60, 100, 0), Line(100, 60, 0, 60), Line(0, 0, 0, 60), null));
             Assert.Empty(Corners(PointContainment.Outside, Rectangle(100, 60)));
         }
 
@@ -110,6 +110,10 @@ namespace NorraNix.Tests
             Assert.Equal(2, trimmed.Count);
             Assert.Equal(50 - reach, trimmed[0].GetLength(), 3);
             Assert.Equal(50 - reach, trimmed[1].GetLength(), 3);
+
+            // A line meeting an arc: the relief meets both about as far from the corner.
+            (relief, _) = Dogbone(Command.IntCrnr.Both, Line(0, 0, 50, 0), new ArcCurve(new Arc(P(0, 0), P(-5, 25), P(0, 50))), P(0, 0));
+            Assert.True(Math.Abs(relief[0].PointAtStart.DistanceTo(P(0, 0)) - relief[0].PointAtEnd.DistanceTo(P(0, 0))) < 0.01);
         }
 
         [Fact]

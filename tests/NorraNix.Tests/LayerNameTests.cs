@@ -1,5 +1,6 @@
 extern alias GH;
 using System.Collections.Generic;
+using System.Globalization;
 using Cnc.Shared;
 using Xunit;
 
@@ -56,6 +57,32 @@ namespace NorraNix.Tests
         public void UnknownNameGivesNoLayer()
         {
             Assert.Null(Layer("Dimensions"));
+        }
+
+        [Fact]
+        public void FractionsReadTheSameWhereTheCommaIsTheDecimalSeparator()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(6.5, Layer("Pocket 6.5mm").DepthFromTop);
+                Assert.Equal(22.5, Layer("Vbit 22.5deg 3mm").BladeAngle);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ALayerCreatedAfterADeleteTakesAnUnusedIndex()
+        {
+            var lm = new Cnc.CncLayerManagerSimple(new List<string> { "Profile Outside", "Pocket 6mm", "3D" }, new Settings());
+            lm.DeleteLayers(new[] { lm.FindByName("Profile Outside") });
+            var debug = new CncLayer { Name = "Debug" };
+            lm.CreateLayer(debug);
+            Assert.DoesNotContain(lm.Layers, l => l != debug && l.Index == debug.Index);
         }
     }
 }

@@ -36,6 +36,72 @@ namespace NorraNix.Tests
             Assert.Contains(group.Pockets, p => p.LayerIndex == 1);
             Assert.Contains(group.Pockets, p => p.LayerIndex == 2 && p.Curve.GetBoundingBox(true).Center.X == 50);
             Assert.Equal(60, Assert.Single(group.Engravings).Curve.PointAtStart.X);
+
+            // A pocket drawn above the stock is taken as if it were drawn on it.
+            (group, _, _) = Group((0, stock), (2, new ArcCurve(new Rhino.Geometry.Circle(new Point3d(50, 30, 5), 10))));
+            Assert.Single(group.Pockets);
+        }
+
+        static Brep Box(double x, double y) => Poly(x, y, x + 10, y, x + 10, y + 10, x, y + 10, x, y).ExtrudeToBrep(10, Tol);
+
+        [Fact]
+        public void UnionTriesEveryPairOfTheGroup()
+        {
+            var group = new BrepGroup(Tol);
+            group.Breps.AddRange(new[] { Box(200, 0), Box(0, 0), Box(5, 5) });
+            group.Union();
+            Assert.Equal(2, group.Breps.Count);
+        }
+
+        [Fact]
+        public void EqualGroupsMatchWhenOnlyMoved()
+        {
+            static CncCurveGroup L(double x)
+            {
+                var g = new CncCurveGroup();
+                g.CncCurves.Add(new CncCurveArea(2, Poly(x, 0, x + 20, 0, x + 20, 10, x + 10, 10, x + 10, 30, x, 30, x, 0), Guid.NewGuid()));
+                return g;
+            }
+            Assert.True(new CncCurveGroupComparer(L(0), L(50)).Compare(Tol));
+        }
+
+        /// <summary>A subtraction method that cuts the first group's routs and hands back the others' as failed, or leaves them.</summary>
+        class FirstGroupOnly : Cnc.Shared.Subtraction.ISubtractor
+        {
+            readonly bool reportsTheRest;
+            List<RoutGroup> groups;
+            public FirstGroupOnly(bool reportsTheRest) { this.reportsTheRest = reportsTheRest; }
+            public Brep FinalBrep { get; private set; }
+            public List<Brep> Failed { get; } = new List<Brep>();
+            public void Add(Brep stock, IEnumerable<RoutGroup> routGroups) { FinalBrep = stock; groups = routGroups.ToList(); }
+
+            public Result SubtractFromStock()
+            {
+                FinalBrep = FinalBrep.SubtractBrep(groups[0].Breps, Tol, null)[0];
+                groups[0].Breps.Clear();
+                foreach (var g in groups.Skip(1).Where(g => reportsTheRest))
+                {
+                    Failed.AddRange(g.Breps);
+                    g.Breps.Clear();
+                }
+                return new Result(true);
+            }
+        }
+
+        [Fact]
+        public void SubtractionKeepsTheCutsMadeAndRetriesThePiecesAMethodCouldNotCut()
+        {
+            foreach (var reportsTheRest in new[] { true, false })
+            {
+                var (group, lm, _) = Group((0, Rectangle(100, 60)), (2, Circle(25, 30, 10)), (2, Circle(75, 30, 5)));
+                var piece = new Piece(group, lm, 18, new RoutFactory(lm, 18, Tol, null), null, false, Tol);
+                Assert.True(piece.Make3d().Success);
+                var subtraction = new SubtractionGroup(piece.StockBrep, piece.SimpleRouts, piece.ComplexRouts, Guid.NewGuid(),
+                    new List<Cnc.Shared.Subtraction.ISubtractor> { new FirstGroupOnly(reportsTheRest) }, Tol, null);
+                Assert.True(subtraction.Subtract().Success);
+                // The stock's six faces and three for each pocket cut: the retry cuts the reported pocket.
+                Assert.Equal(reportsTheRest ? 12 : 9, subtraction.FinalBrep.Faces.Count);
+            }
         }
 
         [Fact]

@@ -22,9 +22,9 @@ namespace Cnc
 
 		public override bool CreateLayer(CncLayer layerToCreate, bool isVisible = true, CncLayer parentLayer = null)
 		{
-			// The new layer's index is the current count, so it stays unique only while no layer
-			// has been removed.
-			layerToCreate.Index = Layers.Count;
+			// The new layer's index is one past the highest index in use, so it stays unique after
+			// layers have been removed.
+			layerToCreate.Index = (Layers.Max(l => l?.Index) ?? -1) + 1;
 			if (parentLayer != null)
 			{
 				layerToCreate.ParentIndex = parentLayer.Index;

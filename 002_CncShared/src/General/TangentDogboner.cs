@@ -243,9 +243,8 @@ namespace Cnc.Shared.General
 				}
 
 				// The loop is done when both contact points sit at about equal distance from the
-				// corner, and neither is beyond r·√2. The first test is one-sided, so a much
-				// nearer ipA also passes.
-				done = (ipA.DistanceTo(intPt) - ipB.DistanceTo(intPt) < tolerance)
+				// corner, and neither is beyond r·√2.
+				done = (Math.Abs(ipA.DistanceTo(intPt) - ipB.DistanceTo(intPt)) < tolerance)
 				       && (ipA.DistanceTo(intPt) < (expectedCoordLength + tolerance))
 				       && (ipB.DistanceTo(intPt) < (expectedCoordLength + tolerance));
 			}
