@@ -110,6 +110,8 @@ namespace Cnc.Shared
             var breps = new List<Brep>(Breps);
             var breps_2 = new List<Brep>();
             var unionsError = new List<Tuple<Brep, Brep>>();
+            // Pairs are matched by reference in either order.
+            bool HasFailed(Brep a, Brep b) => unionsError.Any(t => (t.Item1 == a && t.Item2 == b) || (t.Item1 == b && t.Item2 == a));
             // Each success rebuilds the list and restarts, so every pass begins with index 0
             // paired with the first other brep; a pass that only fails goes on to the untried pairs.
             do
@@ -127,7 +129,7 @@ namespace Cnc.Shared
                     {
                         if (i == j)
                             continue;
-                        if (candidate2 == null && !unionsError.Any(t => (t.Item1 == candidate1 && t.Item2 == breps[j]) || (t.Item1 == breps[j] && t.Item2 == candidate1)))
+                        if (candidate2 == null && !HasFailed(candidate1, breps[j]))
                         {
                             candidate2 = breps[j];
                         }
@@ -143,9 +145,8 @@ namespace Cnc.Shared
                         candidate1.GetUserString("RoutClass"),
                         candidate2.GetUserString("RoutClass"),
                     };
-                    // Pairs are matched by reference in either order, so a failed pair is skipped
-                    // on later passes.
-                    if (!unionsError.Any(t => (t.Item1 == candidate1 && t.Item2 == candidate2) || (t.Item1 == candidate2 && t.Item2 == candidate1)))
+                    // A failed pair is skipped on later passes.
+                    if (!HasFailed(candidate1, candidate2))
                     {
                         var unionSucceded = CncHelper.NbBooleanUnionSimple(candidate1, candidate2, tolerance, out Brep[] union, out bool thereWasUnion);
                         if (unionSucceded && union.Count() == 1)
