@@ -108,7 +108,7 @@ namespace Cnc.Shared
             int numberOfUnions = 0;
             int numberOfErrors = 0;
             var breps = new List<Brep>(Breps);
-            var breps_2 = new List<Brep>();
+            var invalidUnions = new List<Brep>();
             var unionsError = new List<Tuple<Brep, Brep>>();
             // Pairs are matched by reference in either order.
             bool HasFailed(Brep a, Brep b) => unionsError.Any(t => (t.Item1 == a && t.Item2 == b) || (t.Item1 == b && t.Item2 == a));
@@ -164,9 +164,9 @@ namespace Cnc.Shared
                             }
                             else
                             {
-                                // An invalid union result is set aside in breps_2 and excluded
+                                // An invalid union result is set aside in invalidUnions and excluded
                                 // from further unions, but is still returned at the end.
-                                breps_2.Add(unionFinal);
+                                invalidUnions.Add(unionFinal);
                                 if (other.ContainsValidItems())
                                 {
                                     breps.AddRange(other);
@@ -186,7 +186,7 @@ namespace Cnc.Shared
             }
             while (breps.Count() >= 2 && (numberOfUnions > 0 || unionsError.Count() > numberOfErrors));
             Breps = breps;
-            Breps.AddRange(breps_2);
+            Breps.AddRange(invalidUnions);
             return true;
         }
 

@@ -60,12 +60,12 @@ namespace Cnc.Shared
         {
             get
             {
-                var da = new List<Curve>() { Curve };
+                var allCurves = new List<Curve>() { Curve };
                 if (Inners != null && Inners.Count() > 0)
                 {
-                    da.AddRange(Inners);
+                    allCurves.AddRange(Inners);
                 }
-                return da;
+                return allCurves;
             }
         }
 

@@ -28,23 +28,23 @@ namespace Cnc.Shared
 
 		private Curve GetLongestClosed()
 		{
-			var lls = CncCurveAreas.Select(p => p.Curve).Where(c => c.IsClosed).ToList();
+			var closedOutlines = CncCurveAreas.Select(p => p.Curve).Where(c => c.IsClosed).ToList();
 			// Throws if the group has no closed outline; callers check for areas first.
-			var ll = lls.First();
-			double longest = ll.GetLength();
-			if (lls.Count() > 1)
+			var longestOutline = closedOutlines.First();
+			double longest = longestOutline.GetLength();
+			if (closedOutlines.Count() > 1)
 			{
-				for (int i = 1; i < lls.Count(); i++)
+				for (int i = 1; i < closedOutlines.Count(); i++)
 				{
-					var length = lls[i].GetLength();
+					var length = closedOutlines[i].GetLength();
 					if (length > longest)
 					{
-						ll = lls[i];
+						longestOutline = closedOutlines[i];
 						longest = length;
 					}
 				}
 			}
-			return ll;
+			return longestOutline;
 		}
 
 		public List<CncCurve> GetFlattedCncCurveList()
@@ -151,14 +151,14 @@ namespace Cnc.Shared
 			for (int c = 0; c < curvesA.Count(); c++)
 			{
 				var apts = curvesA[c].ToNurbsCurve().Points.Select(p => p.Location).ToList();
-				var cl = curvesA[c].GetLength();
+				var lengthA = curvesA[c].GetLength();
 				for (int i = 0; i < curvesB.Count(); i++)
 				{
 					var inters = Intersection.CurveCurve(curvesA[c], curvesB[i], tolerance, tolerance);
 					if (inters.Count() > 0)
 					{
-						var il = curvesB[i].GetLength();
-						if (inters.Any(x => x.IsPoint) || !cl.EqualsWithinTolerance(il, tolerance))
+						var lengthB = curvesB[i].GetLength();
+						if (inters.Any(x => x.IsPoint) || !lengthA.EqualsWithinTolerance(lengthB, tolerance))
 						{
 							return false;
 						}

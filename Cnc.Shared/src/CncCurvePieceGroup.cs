@@ -103,11 +103,11 @@ namespace Cnc.Shared
                 {
                     if(Stock.InnersLayerIndex != null)
                     {
-                        for(var ignored = 0; ignored < Stock.Inners.Count(); ignored++)
+                        for(var i = 0; i < Stock.Inners.Count(); i++)
                         {
                             // Inner curves carry no Guid of their own, so a fresh one is made on
                             // every call.
-                            cncCurves.Add(new CncCurve((int)Stock.InnersLayerIndex, Stock.Inners[ignored], Guid.NewGuid()));
+                            cncCurves.Add(new CncCurve((int)Stock.InnersLayerIndex, Stock.Inners[i], Guid.NewGuid()));
                         }
                     }
                 }

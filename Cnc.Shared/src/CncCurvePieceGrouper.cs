@@ -46,7 +46,7 @@ namespace Cnc.Shared
         {
             // The Z-flattened copies are used for the pockets, whose planar breps are built on Z=0;
             // the stock and engravings take the curves as given.
-            var x = allCncCurves.Select(
+            var flattenedCncCurves = allCncCurves.Select(
                 cnc => new CncCurve(cnc.LayerIndex, cnc.Curve.ProjectToZPlane(tol), cnc.Guid)).ToList();
 
             var foundStock = GetStock(
@@ -58,7 +58,7 @@ namespace Cnc.Shared
                 tol);
             // With no stock outline around the point there is no piece, so the group is empty.
             if (foundStock == null) return new CncCurvePieceGroup();
-            var pockets = GetPockets(stockSurface, x, tol);
+            var pockets = GetPockets(stockSurface, flattenedCncCurves, tol);
             var engravings = GetEngravings(stockOuter, stockInnerCurves, stockSurface, allCncCurves);
 
             return new CncCurvePieceGroup(foundStock, pockets, engravings);
@@ -255,8 +255,8 @@ namespace Cnc.Shared
         {
             // True only when the intersection succeeds and yields at least one curve overlap or
             // point.
-            return Intersection.CurveBrep(c, ps, tol, out var ints, out var etnis) &&
-                   ((ints != null && ints.Count() > 0) || (etnis != null && etnis.Count() > 0));
+            return Intersection.CurveBrep(c, ps, tol, out var overlapCurves, out var intersectionPoints) &&
+                   ((overlapCurves != null && overlapCurves.Count() > 0) || (intersectionPoints != null && intersectionPoints.Count() > 0));
         }
 
         private double? DistanceToPoint(Curve c, Point3d p)

@@ -906,9 +906,9 @@ namespace Cnc.Shared
                     allBrepBys.AddRange(objBrepBys[s].NbExplode());
                 }
 
-                List<Brep> allIntersectedBrepBys = new List<Brep>();
-                List<Brep> allInsideBrepBys = new List<Brep>();
-                List<Brep> allOutsideBrepBys = new List<Brep>();
+                List<Brep> allInsideBrepFroms = new List<Brep>();
+                List<Brep> allOutsideBrepFroms = new List<Brep>();
+                List<Brep> allOnSurfaceBrepFroms = new List<Brep>();
 
                 foreach (var b in objBreps)
                 {
@@ -916,13 +916,9 @@ namespace Cnc.Shared
                     {
                         return null;
                     }
-                    // The out parameters are added under names that do not match their meaning:
-                    // allInsideBrepBys holds main-brep pieces outside the cutters, and
-                    // allOutsideBrepBys holds on-surface pieces. The later steps rely on this
-                    // mapping.
-                    allIntersectedBrepBys.AddRange(ins);
-                    allInsideBrepBys.AddRange(outs);
-                    allOutsideBrepBys.AddRange(onS);
+                    allInsideBrepFroms.AddRange(ins);
+                    allOutsideBrepFroms.AddRange(outs);
+                    allOnSurfaceBrepFroms.AddRange(onS);
                 }
 
                 logger?.PreservePreviousLayers();
@@ -959,7 +955,7 @@ namespace Cnc.Shared
                 List<Brep> unjointBrepBys = new List<Brep>();
 
                 // Add sections of the main brep that lie outside the breps to subtract
-                unjointBrepBys.AddRange(allInsideBrepBys);
+                unjointBrepBys.AddRange(allOutsideBrepFroms);
 
                 // Add the flipped sections of the breps to subtract that lie inside the main brep
                 unjointBrepBys.AddRange(foundIntersections);
@@ -968,7 +964,7 @@ namespace Cnc.Shared
                 foreach (var onS in foundOnSurfaces)
                 {
                     AreaMassProperties onSAmp = AreaMassProperties.Compute(onS);
-                    foreach (var inCut in allOutsideBrepBys)
+                    foreach (var inCut in allOnSurfaceBrepFroms)
                     {
                         // Free-form pieces are matched by equal area and centroid within
                         // tolerance. Other pieces must be single faces that overlap. In both cases

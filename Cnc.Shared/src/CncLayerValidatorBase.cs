@@ -77,13 +77,13 @@ namespace Cnc.Shared
             var part = namePartsLower.FirstOrDefault(n => n.Contains("deg"));
             if (part == null) return 0;
             var index = namePartsLower.IndexOf(part);
-            var index2 = part.IndexOf("deg");
-            if (index2 == 0)
+            var degIndex = part.IndexOf("deg");
+            if (degIndex == 0)
             {
                 index--;
                 return Convert.ToDouble(namePartsLower[index].Trim(), CultureInfo.InvariantCulture);
             }
-            return Convert.ToDouble(namePartsLower[index].Substring(0, index2), CultureInfo.InvariantCulture);
+            return Convert.ToDouble(namePartsLower[index].Substring(0, degIndex), CultureInfo.InvariantCulture);
         }
 
 
@@ -94,14 +94,14 @@ namespace Cnc.Shared
         private double ExtractDouble(string val)
         {
             var s = "";
-            bool check = false;
+            bool foundPoint = false;
             for (int i = 0; i < val.Length; i++)
             {
                 if (val[i] == '.')
                 {
-                    if (check) break;
+                    if (foundPoint) break;
                     s += ".";
-                    check = true;
+                    foundPoint = true;
                 }
                 else if (char.IsDigit(val[i])) s += val[i].ToString();
             }

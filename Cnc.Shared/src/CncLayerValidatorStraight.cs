@@ -12,11 +12,11 @@ namespace Cnc.Shared
         {
             // If the name holds "bit", the number is taken as a diameter and halved below;
             // otherwise it is used as given.
-            bool check = false;
+            bool isDiameter = false;
             if (nameParts.Contains("bit"))
             {
                 nameParts = nameParts.Where(p => p != "bit").ToList();
-                check = true;
+                isDiameter = true;
             }
             double bitDiameter;
             double depth;
@@ -33,7 +33,7 @@ namespace Cnc.Shared
                 else return null;
             }
             // When no size is found, the radius defaults to 3.175.
-            var radius = bitDiameter == 0 ? 3.175 : check ? bitDiameter / 2 : bitDiameter;
+            var radius = bitDiameter == 0 ? 3.175 : isDiameter ? bitDiameter / 2 : bitDiameter;
 
             return new CncLayer
             {

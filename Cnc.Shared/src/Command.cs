@@ -154,7 +154,7 @@ namespace Cnc.Shared
         public static Result FindInternalCorners(Curve[] crvs, PointContainment sideToCheck, double tolerance, out bool foundInternalCorners, out List<Point3d> foundInternalCornerPts)
         {
            string message;
-            return new Result(CncHelper.CheckForInternalCorners(crvs, sideToCheck, tolerance, out bool noInternalCorners, out foundInternalCorners, out message, out foundInternalCornerPts), message);
+            return new Result(CncHelper.CheckForInternalCorners(crvs, sideToCheck, tolerance, out bool isClosed, out foundInternalCorners, out message, out foundInternalCornerPts), message);
         }
 
         private static bool SplitCurveForOneSidedDogbone(Curve hostCurve, double t, Point3d intPt, double tolerance, out Curve newHostCurve, out string message)

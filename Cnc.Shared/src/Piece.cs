@@ -78,12 +78,12 @@ namespace Cnc.Shared
                 return new Result(false, $"Outline curve is not closed");
             }
             // The stock outside is tested with points outside the curve, while inner stock curves
-            // and pockets use inside, because material lies on opposite sides. A curve with
-            // corners still passes when only some of its segments are circles.
+            // and pockets use inside, because material lies on opposite sides. A curve is rejected
+            // when the check completes and finds internal corners on that side.
             if(
                 CncHelper.CheckForInternalCorners(cncCurvePieceGroup.Stock.Curve, PointContainment.Outside, tolerance, 
-                    out bool anyCircles, out bool allCircles, out string msg, out List<Point3d> intersections) 
-                && (!anyCircles || allCircles))
+                    out bool isClosed, out bool foundInternalCorners, out string msg, out List<Point3d> internalCornerPts) 
+                && (!isClosed || foundInternalCorners))
             {
                 return new Result(false, "Stock outside curve is not closed or has internal corners");
             }
@@ -94,8 +94,8 @@ namespace Cnc.Shared
                 {
                     if (
                         CncHelper.CheckForInternalCorners(innerStock, PointContainment.Inside, tolerance, 
-                            out anyCircles, out allCircles, out msg, out intersections) &&
-                        (!anyCircles || allCircles))
+                            out isClosed, out foundInternalCorners, out msg, out internalCornerPts) &&
+                        (!isClosed || foundInternalCorners))
                     {
                         return new Result(false, "Stock inner curve is not closed or has internal corners");
                     }
@@ -108,8 +108,8 @@ namespace Cnc.Shared
                 {
                     if (
                         CncHelper.CheckForInternalCorners(pocket.Curve, PointContainment.Inside, tolerance, 
-                            out bool anyCircles_, out bool allCircles_, out string msg_, out List<Point3d> intersections_) &&
-                        (!anyCircles_ || allCircles_))
+                            out bool pocketIsClosed, out bool pocketFoundInternalCorners, out string pocketMsg, out List<Point3d> pocketInternalCornerPts) &&
+                        (!pocketIsClosed || pocketFoundInternalCorners))
                     {
                         return new Result(false, "Pocket curve is not closed or has internal corners");
                     }
@@ -121,8 +121,8 @@ namespace Cnc.Shared
                             // reverse of the pocket itself.
                             if (
                                 CncHelper.CheckForInternalCorners(inner, PointContainment.Outside, tolerance, 
-                                    out bool innerAnyCircles, out bool innerAllCircles, out string innerMsg, out List<Point3d> innerintersections) 
-                                && (!innerAnyCircles || innerAllCircles))
+                                    out bool innerIsClosed, out bool innerFoundInternalCorners, out string innerMsg, out List<Point3d> innerInternalCornerPts) 
+                                && (!innerIsClosed || innerFoundInternalCorners))
                             {
                                 return new Result(false, "Pocket inner curve is not closed or has internal corners");
                             }

@@ -52,28 +52,28 @@ namespace Cnc.Shared
         private bool SimplifyCncCurve(out int numInners, out List<Curve> outerSpans, out List<List<Curve>> innerSpans)
         {
             numInners = CncCurveArea.Inners == null ? 0 : CncCurveArea.Inners.Count();
-            var _outerSpimple = CncCurveArea.Curve.NbSimplifySpans(tolerance, out outerSpans);
-            var outerSimple = new List<Curve>();
+            var simplifiedOuter = CncCurveArea.Curve.NbSimplifySpans(tolerance, out outerSpans);
+            var simplifiedInners = new List<Curve>();
             innerSpans = new List<List<Curve>>();
             if (CncCurveArea.Inners.ContainsValidItems())
             {
                 foreach (Curve inner in CncCurveArea.Inners)
                 {
-                    List<Curve> _innerSpans;
-                    outerSimple.Add(inner.NbSimplifySpans(tolerance, out _innerSpans));
-                    innerSpans.Add(_innerSpans);
+                    List<Curve> spansOfInner;
+                    simplifiedInners.Add(inner.NbSimplifySpans(tolerance, out spansOfInner));
+                    innerSpans.Add(spansOfInner);
                 }
-                CncCurveArea.Inners = outerSimple;
+                CncCurveArea.Inners = simplifiedInners;
             }
 
             // The outer curve is replaced only if it simplified, and the span lists must line up
             // one per inner curve.
-            if (_outerSpimple != null && innerSpans.Count() == numInners)
+            if (simplifiedOuter != null && innerSpans.Count() == numInners)
             {
-                CncCurveArea.Curve = _outerSpimple;
+                CncCurveArea.Curve = simplifiedOuter;
                 if (numInners > 0)
                 {
-                    CncCurveArea.Inners = outerSimple;
+                    CncCurveArea.Inners = simplifiedInners;
                 }
                 return true;
             }
@@ -109,9 +109,9 @@ namespace Cnc.Shared
             {
                 foreach (List<Curve> span in innerSpans)
                 {
-                    if (ExtrudeWallsBySpans(span, out var _walls))
+                    if (ExtrudeWallsBySpans(span, out var innerWalls))
                     {
-                        walls.AddRange(_walls);
+                        walls.AddRange(innerWalls);
                     }
                 }
             }

@@ -83,7 +83,7 @@ namespace Cnc.Shared
         /// </summary>
         /// <param name="context">The streaming context (SerializationContext).</param>
         [OnDeserializing]
-        protected void OnDeserialized(StreamingContext context)
+        protected void OnDeserializing(StreamingContext context)
         {
             this.SetDefaultValues();
         }

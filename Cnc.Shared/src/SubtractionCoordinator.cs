@@ -15,10 +15,10 @@ namespace Cnc.Shared
         protected readonly Loggers.IDebugLogger logger;
 
         # endregion // Dependencies
-        # region Output Accippators
+        # region Output Accessors
         public IEnumerable<Brep> Failed => subtractionGroups.SelectMany(g => g.Failed);
         public IEnumerable<Brep> FinalBreps => subtractionGroups.Select(g => g.FinalBrep);
-        # endregion // Output Accippators
+        # endregion // Output Accessors
         protected readonly List<SubtractionGroup> subtractionGroups = new List<SubtractionGroup>();
         public SubtractionCoordinator(List<Subtraction.ISubtractor> subtractors,
             double tolerance,

@@ -209,7 +209,7 @@ namespace Cnc.Shared
 		Result SubtractFromStock(int? maxNumSubtractors = null )
 		{
 			var stock = this.Stock;
-			var sb = new List<string>();
+			var msgs = new List<string>();
 			for( int i = 0; i < this.subtractors.Count(); i++ )
 			{
 				// Groups with no valid breps left are not handed to later methods.
@@ -227,28 +227,28 @@ namespace Cnc.Shared
 					{
 						this.FinalBrep = stock;
 
-						sb.Add( $"Subtraction completed after method #{i + 1}" );
-						return new Result( true, sb );
+						msgs.Add( $"Subtraction completed after method #{i + 1}" );
+						return new Result( true, msgs );
 					}
 					else if( maxNumSubtractors.HasValue && i == maxNumSubtractors.Value )
 					{
-                        sb.Add( $"Unable to make 3D solid without using RhinoContext" );
-                        return new Result( false, sb );
+                        msgs.Add( $"Unable to make 3D solid without using RhinoContext" );
+                        return new Result( false, msgs );
 					}
 
 					this.logger?.Log( this.intersectingRoutGroups.SelectMany( g => g.Breps ), $"LEFTOVER #{i + 1}" );
 				}
 				else
 				{
-					sb.AddRange( result.Errors.Select( e => $"Error in method #{i + 1}: {e}" ) );
+					msgs.AddRange( result.Errors.Select( e => $"Error in method #{i + 1}: {e}" ) );
 				}
 			}
 
-			sb.Add( "All subtraction methods exhausted" );
+			msgs.Add( "All subtraction methods exhausted" );
 			// Running out of methods still counts as success and keeps the cuts made so far;
 			// leftover pieces show up only in the log and messages.
 			this.FinalBrep = stock;
-			return new Result( true, sb );
+			return new Result( true, msgs );
 		}
 
 		bool RetryIndividualFailedBreps()

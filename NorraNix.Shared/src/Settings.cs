@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using Settings1R = Cnc.Shared.Settings;
 
 namespace NorraNix.Shared
 {
@@ -11,7 +10,7 @@ namespace NorraNix.Shared
     /// callback instead.
     /// </summary>
     [DataContract]
-    public class Settings : Settings1R
+    public class Settings : Cnc.Shared.Settings
     {
         [IgnoreDataMember] // not a property we want to serialize
         public static string NorraNixAppDataFolder => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -25,7 +24,7 @@ namespace NorraNix.Shared
         /// Runs before fields are read, so file values override these defaults.
         /// </summary>
         [OnDeserializing]
-        protected void OnDeserialized(StreamingContext context)
+        protected void OnDeserializing(StreamingContext context)
         {
             this.SetDefaultValues();
             // A LogDirectory in the file still overrides this, since the callback runs first.

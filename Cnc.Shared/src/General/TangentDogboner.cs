@@ -270,7 +270,7 @@ namespace Cnc.Shared.General
 
 			var ipCenter = intPt - (dbDir * bitRadius);
 			var crv = new ArcCurve(new Arc(ipCenter + (ipBearings[0] * bitRadius), intPt, ipCenter + (ipBearings[1] * bitRadius)));
-			var crvIntPts = Intersection.CurveCurve(crv0, crv, tolerance, tolerance)
+			var crv0IntPts = Intersection.CurveCurve(crv0, crv, tolerance, tolerance)
 			                            ?.Where(ci =>
 				                                    {
 					                                    if (ci.IsPoint)
@@ -284,8 +284,8 @@ namespace Cnc.Shared.General
 			                            ?.Select(ci => ci.PointA)
 			                            ?.ToList();
 
-			if (crvIntPts == null ||
-			    !crvIntPts.Any())
+			if (crv0IntPts == null ||
+			    !crv0IntPts.Any())
 			{
 				messages = new List<string> { "Unexpected error in finding dogbone curve for the first curve" };
 				return false;
@@ -312,7 +312,7 @@ namespace Cnc.Shared.General
 				return false;
 			}
 
-			var pts0 = crvIntPts?
+			var pts0 = crv0IntPts?
 			          .Where(p => p.DistanceTo(intPt) > tolerance)
 			          ?.ToList();
 

@@ -105,7 +105,7 @@ namespace Cnc.Subtraction {
                 #region Subtraction
 
                 var atLeastOneIsSuccess = false;
-                var toAdd = routDict.Keys.ToList();
+                var toSubtract = routDict.Keys.ToList();
 
 
                 logger?.Log(FinalBrep, "SubGroup Subtraction loop #" + loops + " base");
@@ -116,7 +116,7 @@ namespace Cnc.Subtraction {
                 // Clears the layer-name cache so this pass gets new numbered layers instead of
                 // adding to those of the last pass.
                 logger?.PreservePreviousLayers();
-                var results = FinalBrep.SubtractBrep(toAdd, tolerance, logger);
+                var results = FinalBrep.SubtractBrep(toSubtract, tolerance, logger);
 
                 // An empty subtraction result stops the whole run and leaves the remaining groups
                 // unprocessed.
