@@ -29,7 +29,6 @@ namespace Cnc.Shared
         /// </summary>
         public System.Collections.ObjectModel.ReadOnlyCollection<CncCurve> Engravings =>
             CncCurves.Where(cnc => !(cnc is CncCurveArea))
-                .Cast<CncCurve>()
                 .ToList()
                 .AsReadOnly();
 
@@ -57,13 +56,12 @@ namespace Cnc.Shared
                 {
                     // Inner curves get an empty Guid and no inners of their own; InnersLayerIndex
                     // must have a value here or this throws.
-                    var id = new CncCurveArea(
+                    innersAsCncCurves.Add(new CncCurveArea(
                         stock.InnersLayerIndex.Value,
                         inner,
                         Guid.Empty,
                         null,
-                        null);
-                    innersAsCncCurves.Add(id);
+                        null));
                 }
                 stock.Inners = null;
                 CncCurves.AddRange(innersAsCncCurves);

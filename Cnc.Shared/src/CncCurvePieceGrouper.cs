@@ -234,7 +234,7 @@ namespace Cnc.Shared
                         continue;
                     }
 
-                    var inners = pscs.Where((pc, i) => i != outerIndex).Select(icurve => icurve).ToList();
+                    var inners = pscs.Where((pc, i) => i != outerIndex).ToList();
 
                     var outer = pscs[outerIndex.Value];
                     pockets.Add(
@@ -261,7 +261,7 @@ namespace Cnc.Shared
 
         private double? DistanceToPoint(Curve c, Point3d p)
         {
-            return !c.ClosestPoint(p, out var t) ? (double?) null : c.PointAt(t).DistanceTo(p);
+            return !c.ClosestPoint(p, out var t) ? null : c.PointAt(t).DistanceTo(p);
         }
 
         /// <summary>

@@ -1448,16 +1448,11 @@ namespace Cnc.Shared
                     var searchList = new List<IRout>();
                     searchList.AddRange(remainingIRouts);
 
-                    int ind = 0;
-
                     foreach (var routPair in searchList)
                     {
                         logger?.PreservePreviousLayers();
 
-                        ind++;
                         logger?.Log(routPair.Brep, $" routBeingSearched for innerCount #{innerCount}");
-
-                        var cCurves = cGroup.CncCurveGroup.CncCurves;
 
                         foreach (var cgB in cGroup.Breps)
                         {
@@ -1586,12 +1581,10 @@ namespace Cnc.Shared
             try
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(Settings));
-                Settings settings;
                 using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(content)))
                 {
-                    settings = (Settings)serializer.ReadObject(ms);
+                    return (Settings)serializer.ReadObject(ms);
                 }
-                return settings;
             }
             catch { return null; }
         }

@@ -341,7 +341,7 @@ namespace Cnc.Shared
                 if (selfIntersections.ContainsValidItems())
                     selfIntersectionPts.AddRange(selfIntersections.Select(i => i.PointA));
 
-                IEnumerable<Curve> othersCurves = ics.Where(c => c != (object)ic);
+                IEnumerable<Curve> othersCurves = ics.Where(c => c != ic);
 
                 // An end counts as loose when it touches no edge, no other curve and none of the
                 // curve's own self-intersections. At most one end per curve is recorded, with the
@@ -518,7 +518,7 @@ namespace Cnc.Shared
                 // enclosed side depends on the loop's direction, so both are collected and
                 // resolved later by point containment.
                 int? externalOfEnclosedArea = angle.EqualsWithinTolerance(Math.PI, tolerance)
-                                        ? (int?)null : (angle < Math.PI - tolerance ? 0 : 1);
+                                        ? null : (angle < Math.PI - tolerance ? 0 : 1);
 
                 if (externalOfEnclosedArea != null)
                 {
@@ -659,7 +659,7 @@ namespace Cnc.Shared
 
         public static Settings DeserialiseSettings()
         {
-            return (Settings)CncExtensions.DeserialiseSettingsFromFile(Path.Combine(Settings.CncAppDataFolder, Settings.SettingsFileName));
+            return CncExtensions.DeserialiseSettingsFromFile(Path.Combine(Settings.CncAppDataFolder, Settings.SettingsFileName));
         }
 
         public static async Task<GetSimpleDictionaryFromEndpointResult> GetSimpleDictionaryFromEndpoint(string url, string actionDescription, string header = null, string headerValue = null)

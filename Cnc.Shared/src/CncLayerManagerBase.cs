@@ -45,14 +45,14 @@ namespace Cnc.Shared
             // When several layers match, the first in Layers order wins.
             var indices = Layers
                 .Where(l => l.Representation == Representation.Area && l.MillingSide == MillingSide.Outside);
-            return indices.ContainsValidItems() ? (int?)indices.First().Index : null;
+            return indices.ContainsValidItems() ? indices.First().Index : null;
         }
 
         public int? GetProfileInsideIndex()
         {
             var indices = Layers
                 .Where(l => l.Representation == Representation.Area && l.MillingSide == MillingSide.Inside);
-            return indices.ContainsValidItems() ? (int?)indices.First().Index : null;
+            return indices.ContainsValidItems() ? indices.First().Index : null;
         }
 
         /// <summary>

@@ -27,23 +27,22 @@ namespace Cnc.Shared
                 if (ExtractField(nameParts, new[] { "rad", "r" }, out radius, out remaining))
                     depth = Millimetres(remaining);
             }
-            double bitRadius1 = radius;
             // The radii are compared exactly, so a name must carry the exact values to get a
             // nonzero blade radius; any other radius leaves the blade radius and bottom radius at
             // zero.
-            if (bitRadius1 == 3.2 || bitRadius1 == 6.35) //378 bit
+            if (radius == 3.2 || radius == 6.35) //378 bit
             {
                 bladeRadius = 1;
             }
-            else if (bitRadius1 == 15.9 || bitRadius1 == 16) //253 bit
+            else if (radius == 15.9 || radius == 16) //253 bit
             {
                 // A radius of 16 is treated as 15.9, so both spellings build the same layer.
-                bitRadius1 = 15.9;
+                radius = 15.9;
                 bladeRadius = bladeRadiusForSmallishFilletBits;
             }
             // The bottom radius is half the blade radius, for example 12.7 gives 6.35.
             double bitRadiusBottom = bladeRadius / 2;
-            return CreateCncLayer(BitType.Fillet, bitRadius1, bitRadiusBottom, depth);
+            return CreateCncLayer(BitType.Fillet, radius, bitRadiusBottom, depth);
         }
     }
 }

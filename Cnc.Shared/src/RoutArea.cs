@@ -82,14 +82,13 @@ namespace Cnc.Shared
 
         private bool ExtrudeWallsBySpans(List<Curve> spans, out List<Brep> walls)
         {
-            var _walls = new List<Brep>();
+            walls = new List<Brep>();
             foreach (Curve span in spans)
             {
                 Brep wall = Surface.CreateExtrusion(span, new Vector3d(0, 0, Depth)).ToBrep();
-                _walls.Add(wall);
+                walls.Add(wall);
             }
-            walls = _walls;
-            return _walls.Count() > 0;
+            return walls.Count() > 0;
         }
 
         /// <summary>
@@ -142,8 +141,7 @@ namespace Cnc.Shared
         }
         public Result Make3d_old()
         {
-            var height = Depth;
-            Brep = CncCurveArea.Curve.ExtrudeToBrep(height, tolerance, true);
+            Brep = CncCurveArea.Curve.ExtrudeToBrep(Depth, tolerance, true);
             if (Brep == null)
                 return new Result(false, "Unable to create solid for area rout");
             if (CncCurveArea.Inners.ContainsValidItems())
@@ -151,7 +149,7 @@ namespace Cnc.Shared
                 var innerBreps = new List<Brep>();
                 foreach (var inner in CncCurveArea.Inners)
                 {
-                    var innerBrep = inner.ExtrudeToBrep(height, tolerance, true);
+                    var innerBrep = inner.ExtrudeToBrep(Depth, tolerance, true);
                     if (innerBrep != null && innerBrep.IsValid) innerBreps.Add(innerBrep);
                 }
 

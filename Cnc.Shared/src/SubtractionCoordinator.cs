@@ -50,8 +50,6 @@ namespace Cnc.Shared
         }
         public Result Subtract(bool useRhinoContext = true)
         {
-            var numProcs = Environment.ProcessorCount;
-
             // With no groups there is nothing to do, and that counts as success.
             if (!subtractionGroups.ContainsValidItems())
             {
@@ -60,7 +58,7 @@ namespace Cnc.Shared
 
             List<string> msgs = new List<string>();
 
-            // Groups run one after another despite the processor count. The first failure returns
+            // Groups run one after another. The first failure returns
             // at once, and the info from earlier groups is dropped.
             for (int i = 0; i < subtractionGroups.Count(); i++)
             {

@@ -14,8 +14,8 @@ namespace NorraNix
         {
             // The results are never used; the calls only touch Extensions and ComputeServer during
             // load. Loading always proceeds.
-            bool isAsd = Extensions.Eq("a", "b");
-            var compute = ComputeServer.WebAddress;
+            Extensions.Eq("a", "b");
+            _ = ComputeServer.WebAddress;
             return GH_LoadingInstruction.Proceed;
         }
     }

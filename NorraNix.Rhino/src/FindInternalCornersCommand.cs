@@ -107,16 +107,10 @@ namespace NorraNix
                 // A missing or empty point list prints nothing, even when corners were reported.
                 if (isAnyWithInternalCorner)
                 {
-                    if (intCrnrPts != null)
+                    if (intCrnrPts != null && intCrnrPts.Any())
                     {
-                        // This filter keeps every point, so duplicates are not removed despite the
-                        // name.
-                        var distinct = intCrnrPts.Where(fc => true)?.ToList();
-                        if (distinct != null && distinct.Any())
-                        {
-                            var commaSeparated = string.Join(", ", distinct.Select(c => "(" + c.ToString() + ")"));
-                            Rhino.RhinoApp.WriteLine($"Found internal corners at {commaSeparated}");
-                        }
+                        var commaSeparated = string.Join(", ", intCrnrPts.Select(c => "(" + c.ToString() + ")"));
+                        Rhino.RhinoApp.WriteLine($"Found internal corners at {commaSeparated}");
                     }
                 }
                 else

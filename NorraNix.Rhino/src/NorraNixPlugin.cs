@@ -17,7 +17,7 @@ namespace NorraNix
             // Called for side effects only; the result and the url read below are discarded.
             NorraNix.Shared.Extensions.Eq("a", "b");
 
-            var url = ComputeServer.WebAddress;
+            _ = ComputeServer.WebAddress;
         }
 
         public static NorraNixPlugin Instance { get; private set; }

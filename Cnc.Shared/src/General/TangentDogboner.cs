@@ -271,18 +271,9 @@ namespace Cnc.Shared.General
 			var ipCenter = intPt - (dbDir * bitRadius);
 			var crv = new ArcCurve(new Arc(ipCenter + (ipBearings[0] * bitRadius), intPt, ipCenter + (ipBearings[1] * bitRadius)));
 			var crv0IntPts = Intersection.CurveCurve(crv0, crv, tolerance, tolerance)
-			                            ?.Where(ci =>
-				                                    {
-					                                    if (ci.IsPoint)
-					                                    {
-						                                    var p = ci.PointA;
-						                                    return true;
-					                                    }
-
-					                                    return false;
-				                                    })
-			                            ?.Select(ci => ci.PointA)
-			                            ?.ToList();
+			                             ?.Where(ci => ci.IsPoint)
+			                             ?.Select(ci => ci.PointA)
+			                             ?.ToList();
 
 			if (crv0IntPts == null ||
 			    !crv0IntPts.Any())
@@ -292,16 +283,7 @@ namespace Cnc.Shared.General
 			}
 
 			var crv1IntPts = Intersection.CurveCurve(crv1, crv, tolerance, tolerance)
-			                             ?.Where(ci =>
-				                                     {
-					                                     if (ci.IsPoint)
-					                                     {
-						                                     var p = ci.PointA;
-						                                     return true;
-					                                     }
-
-					                                     return false;
-				                                     })
+			                             ?.Where(ci => ci.IsPoint)
 			                             ?.Select(ci => ci.PointA)
 			                             ?.ToList();
 

@@ -72,10 +72,9 @@ namespace NorraNix.Components
                     vl.ListItems.Add(both);
 
                     // add the valuelist to the component's own doc
-                    GH_Document ghDoc = doc;
                     // The list must be in the document before AddSource, otherwise the wire points
                     // at an object the document does not hold.
-                    ghDoc.AddObject(vl, false);
+                    doc.AddObject(vl, false);
                     // set to "Both"
                     vl.SelectItem(2);
                     Params.Input[2].AddSource(vl);
@@ -94,7 +93,7 @@ namespace NorraNix.Components
             string dbPosition = "Shared";
             // The saved bit diameter is the default and input 3 overrides it only when data is
             // supplied.
-            var diameter = ((Cnc.Shared.Settings)NorraNixPluginInfo.CncSettings).StraightBitDiameter;
+            var diameter = NorraNixPluginInfo.CncSettings.StraightBitDiameter;
 
             if (!DA.GetData(0, ref curve0)) return;
             if (!DA.GetData(1, ref curve1)) return;

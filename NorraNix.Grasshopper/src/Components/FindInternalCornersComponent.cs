@@ -58,8 +58,7 @@ namespace NorraNix.Components
                     vl.ListItems.Add(outside);
 
                     // add the valuelist to the component's own doc
-                    GH_Document ghDoc = doc;
-                    ghDoc.AddObject(vl, false);
+                    doc.AddObject(vl, false);
                     // set to "Inside"
                     vl.SelectItem(0);
                     Params.Input[1].AddSource(vl);
