@@ -22,14 +22,14 @@ namespace Cnc.Shared
             // top. With depth 10 it narrows by tan(15°) × 10, about 2.68.
             if (depth <= 13.5)
             {
-                bitRadii.Add(settings.DovetailBottomRadius - Math.Tan(15 * Math.PI / 180) * depth);
+                bitRadii.Add(settings.DovetailBottomRadius - Math.Tan(bladeAngle * Math.PI / 180) * depth);
                 bitRadiusDepths.Add(0);
             }
             else
             {
                 // Deeper cuts taper only over the bottom 13.5, about 3.62 narrower, and the part
                 // above that has radius 3.175.
-                bitRadii.Add(settings.DovetailBottomRadius - Math.Tan(15 * Math.PI / 180) * 13.5);
+                bitRadii.Add(settings.DovetailBottomRadius - Math.Tan(bladeAngle * Math.PI / 180) * 13.5);
                 bitRadiusDepths.Add(depth - 13.5);
                 bitRadii.Add(3.175);
                 bitRadiusDepths.Add(0);

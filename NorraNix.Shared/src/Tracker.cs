@@ -88,8 +88,8 @@ namespace NorraNix.Shared
 
                         // Awaited, so the client and the timeout live until the post ends or times
                         // out; the cancel then ends the delay.
-                        var didNotTimeOutTask = await Task.WhenAny(posterTask,
-                            Task.Delay(-1, posterTimeout.Token).ContinueWith(_ => false)).Unwrap();
+                        await Task.WhenAny(posterTask,
+                            Task.Delay(Timeout.Infinite, posterTimeout.Token).ContinueWith(_ => false)).Unwrap();
                         posterTimeout.Cancel();
                     }
                     catch (OperationCanceledException)
