@@ -283,12 +283,12 @@ namespace Cnc.Shared
         {
             List<Curve> curves = new List<Curve>();
 
-            double prev_t = curve.Domain.T1;
+            double t1 = curve.Domain.T1;
             double t0 = curve.Domain.T0;
             double t;
             // Walks the G-smooth breaks and trims between each pair, so the pieces join again to
             // form the input curve.
-            while (curve.GetNextDiscontinuity(Continuity.Gsmooth_continuous, t0, prev_t, out t))
+            while (curve.GetNextDiscontinuity(Continuity.Gsmooth_continuous, t0, t1, out t))
             {
                 Curve c = curve.Trim(t0, t);
                 if (c != null)
@@ -299,9 +299,9 @@ namespace Cnc.Shared
 
             // The exact comparison adds the tail piece unless the last break fell exactly on the
             // domain end.
-            if (t0 != prev_t)
+            if (t0 != t1)
             {
-                Curve c = curve.Trim(t0, prev_t);
+                Curve c = curve.Trim(t0, t1);
                 if (c != null)
                     curves.Add(c);
             }

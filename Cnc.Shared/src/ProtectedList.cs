@@ -121,9 +121,9 @@ namespace Cnc.Shared
         {
             lock (lockObj)
             {
-                foreach (var group in list)
+                foreach (var item in list)
                 {
-                    yield return group;
+                    yield return item;
                 }
             }
         }
