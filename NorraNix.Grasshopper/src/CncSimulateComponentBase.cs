@@ -119,12 +119,13 @@ namespace NorraNix
                 GH_Path currentPath = geometryInputTree.Paths[i];
                 // Common infrastructure
                 RoutFactory rFactory = new RoutFactory(lm, thicknesses[i], tolerance, debugDisplay);
+                List<GeometryBase> geometries = geometryInputTree.Branches[i].Select((g) => GH_Convert.ToGeometryBase(g)).ToList();
                 // Layer names pair with curves by position, so each layer branch must be at least
                 // as long as its geometry branch.
-                List<string> layerNames = layerNameInputTree.Branches[i].Where((ghv, j) => j >= geometryInputTree.Branches[i].Count || GH_Convert.ToGeometryBase(geometryInputTree.Branches[i][j]) is Curve).Select((ghv) => ghv.Value).ToList();
+                List<string> layerNames = layerNameInputTree.Branches[i].Where((ghv, j) => j >= geometries.Count || geometries[j] is Curve).Select((ghv) => ghv.Value).ToList();
                 // Points and other non-curve geometry are dropped here, together with their layer
                 // names above, so later curves keep their own names.
-                List<Curve> curves = geometryInputTree.Branches[i].Select((g) => GH_Convert.ToGeometryBase(g)).Where((g) => g is Curve).Cast<Curve>().ToList();
+                List<Curve> curves = geometries.Where((g) => g is Curve).Cast<Curve>().ToList();
                 // A branch with no curves has no part to simulate.
                 if (curves.Count == 0) continue;
                 Point3d displayPoint = GetPoint(curves, layerNames);
